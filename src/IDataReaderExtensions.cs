@@ -1,0 +1,46 @@
+using System.Data;
+using System.Data.Common;
+using System.Text;
+
+namespace Dravora.Data
+{
+    /// <summary>
+    /// Name-based readers for IDataReader. Each looks up the column ordinal on every call, and a
+    /// column name the reader does not have makes GetOrdinal throw.
+    /// </summary>
+    public static class IDataReaderExtensions
+    {
+        public static bool GetBoolean(this IDataReader dataRecord, string columnName)
+        {
+            return dataRecord.GetBoolean(dataRecord.GetOrdinal(columnName));
+        }
+
+
+        public static string GetString(this IDataReader dataRecord, string columnName)
+        {
+            return dataRecord.GetString(dataRecord.GetOrdinal(columnName));
+        }
+
+
+        public static short GetInt16(this IDataReader dataReader, string columnName)
+        {
+            return dataReader.GetInt16(dataReader.GetOrdinal(columnName));
+        }
+
+
+        /// <summary>
+        /// Check this before calling the non-nullable getters below, because those read the column
+        /// as is.
+        /// </summary>
+        public static bool IsDBNull(this IDataReader dataReader, string columnName)
+        {
+            return dataReader.IsDBNull(dataReader.GetOrdinal(columnName));
+        }
+
+
+        public static int GetInt32(this IDataReader dataReader, string columnName)
+        {
+            return dataReader.GetInt32(dataReader.GetOrdinal(columnName));
+        }
+    }
+}

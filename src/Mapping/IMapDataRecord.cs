@@ -1,0 +1,17 @@
+using System.Data;
+using System.Data.Common;
+using System.Transactions;
+
+namespace Dravora.Data.Mapping
+{
+    /// <summary>
+    /// Implemented by types that fill their own fields from the current row of a result.
+    /// </summary>
+    public interface IMapDataRecord
+    {
+        /// <summary>
+        /// The record is positioned on one row.
+        /// </summary>
+        void Map(IDataRecord record);
+    }
+}
