@@ -76,17 +76,24 @@ namespace SqlServerStandIn
                 try
                 {
                     _database.Open();
-                    byte type;
-                    byte[] message;
-                    while ((message = Receive(out type)) != null)
+                    while (true)
                     {
-                        // Interrupted again until it ends, as a statement may start after one interrupt.
-                        while (type == Attention && !_running.Wait(50))
+                        byte type;
+                        byte[] message = Receive(out type);
+
+                        // An attention, or the client leaving, stops the running request: interrupted
+                        // again until it ends, as a statement may start after one interrupt.
+                        while ((message == null || type == Attention) && !_running.Wait(50))
                         {
                             SQLitePCL.raw.sqlite3_interrupt(_database.Handle);
                         }
 
                         _running.Wait();
+                        if (message == null)
+                        {
+                            return;
+                        }
+
                         switch (type)
                         {
                             case PreLogin:
@@ -215,7 +222,7 @@ namespace SqlServerStandIn
             Match match = ParamsRowset.Match(sql);
             if (match.Success)
             {
-                ParameterRowset(Procedures[match.Groups[1].Value.Replace("]]", "]")], w);
+                ParameterRowset(Find(match.Groups[1].Value.Replace("]]", "]")), w);
                 return;
             }
 
@@ -230,7 +237,7 @@ namespace SqlServerStandIn
                 return;
             }
 
-            Run(sql, new Dictionary<string, object>(), w, TdsWriter.Done);
+            Run(sql, null, w, TdsWriter.Done);
         }
 
         /// <summary>
@@ -271,7 +278,7 @@ namespace SqlServerStandIn
             }
             else
             {
-                Procedure procedure = Procedures[name];
+                Procedure procedure = Find(name);
                 foreach (Match declared in procedure.Parameters.Where(p => !variables.ContainsKey(p.Groups[1].Value)))
                 {
                     variables[declared.Groups[1].Value] = DBNull.Value;
@@ -289,6 +296,17 @@ namespace SqlServerStandIn
                     w.ReturnValue(i, Column.Describe(names[i], types[i], new[] { value }), value);
                 }
             }
+        }
+
+        private static Procedure Find(string name)
+        {
+            Procedure procedure;
+            if (!Procedures.TryGetValue(name, out procedure))
+            {
+                throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
+            }
+
+            return procedure;
         }
 
         /// <summary>
@@ -375,6 +393,7 @@ namespace SqlServerStandIn
         /// </summary>
         private void Run(string sql, Dictionary<string, object> variables, TdsWriter w, byte done)
         {
+            int changes = SQLitePCL.raw.sqlite3_total_changes(_database.Handle);
             using (SqliteCommand command = Command(sql, variables))
             using (SqliteDataReader reader = command.ExecuteReader())
             {
@@ -400,9 +419,10 @@ namespace SqlServerStandIn
                 }
                 while (reader.NextResult());
 
+                // Counted from the connection's total, as SQLite repeats the last count for DDL.
                 if (reader.RecordsAffected >= 0)
                 {
-                    w.DoneToken(done, TdsWriter.More | TdsWriter.Count, reader.RecordsAffected);
+                    w.DoneToken(done, TdsWriter.More | TdsWriter.Count, SQLitePCL.raw.sqlite3_total_changes(_database.Handle) - changes);
                 }
             }
         }

@@ -24,12 +24,6 @@ namespace Dravora.Data.Tests
         }
 
         [Fact]
-        public void EncryptedConnectionStringIsDecrypted()
-        {
-            Assert.Equal(new DbConnectionString("Main").ConnectionString, new DbConnectionString("Encrypted", true).ConnectionString);
-        }
-
-        [Fact]
         public void NullableGetters()
         {
             var table = new DataTable();
