@@ -41,6 +41,7 @@ namespace Dravora.Data
         private object[] _parameterValues;
         private object _returnValue;
         private SqlCommand _command;
+        private SqlCommand _parametersCommand;
         private IList<object> _outputValues;
 
         public DbManager(string connectionStringName, bool decrypt = false)
@@ -133,9 +134,8 @@ namespace Dravora.Data
         public IDravoraDataReader ExecuteReader(CommandBehavior commandBehavior = CommandBehavior.Default)
         {
             // With CloseConnection the reader closes the connection itself; otherwise the
-            // connection stays open until this manager is disposed, and Dispose only closes it
-            // when CloseConnection was passed.
-            _closeConnection = commandBehavior == CommandBehavior.CloseConnection;
+            // connection stays open until this manager is disposed, and Dispose closes it.
+            _closeConnection = !commandBehavior.HasFlag(CommandBehavior.CloseConnection);
             var command = GetCommand();
             return new DravoraDataReader(command.ExecuteReader(commandBehavior), command, commandBehavior);
         }
@@ -143,7 +143,7 @@ namespace Dravora.Data
         public DataTable ExecuteDataTable()
         {
             // Runs with the default behavior, so the connection stays open after the table is
-            // loaded and is not closed by Dispose either.
+            // loaded until Dispose closes it.
             using (var dataReader = ExecuteReader())
             {
                 var dataTable = new DataTable();
@@ -185,7 +185,8 @@ namespace Dravora.Data
         public IAsyncResult BeginExecuteNonQuery(AsyncCallback callback = null)
         {
             // The connection must outlive this call; the static End method disposes the command
-            // when the operation finishes.
+            // and, outside an ambient transaction, closes the connection when the operation
+            // finishes.
             _closeConnection = false;
             _command = GetCommand();
             // The command goes in as async state so the static End and Cancel methods can get it
@@ -223,7 +224,16 @@ namespace Dravora.Data
         {
             using (var command = (SqlCommand)ar.AsyncState)
             {
-                return command.EndExecuteNonQuery(ar);
+                var returnValue = command.EndExecuteNonQuery(ar);
+
+                // As in Cancel, a connection shared by an ambient transaction is left for its
+                // completion to close.
+                if (System.Transactions.Transaction.Current == null)
+                {
+                    command.Connection.Close();
+                }
+
+                return returnValue;
             }
         }
 
@@ -512,7 +522,11 @@ namespace Dravora.Data
 
             if (_parameters != null)
             {
+                // A SqlParameter belongs to one collection at a time, so the command that last took
+                // the explicit parameters gives them back first.
+                if (_parametersCommand != null) _parametersCommand.Parameters.Clear();
                 Array.ForEach(_parameters, parameter => command.Parameters.Add(parameter));
+                _parametersCommand = command;
             }
 
             if (_commandType == CommandType.StoredProcedure && _parameterValues != null)

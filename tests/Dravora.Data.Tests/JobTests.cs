@@ -84,8 +84,10 @@ namespace Dravora.Data.Tests
         public void RowsToObjects()
         {
             CreateItems("MapItems", 3);
+            var states = new List<ConnectionState>();
             using (var db = new DbManager())
             {
+                db.ConnectionStateChange += (sender, e) => states.Add(e.CurrentState);
                 IList<Item> items = db.SetCommand("SELECT Id, Name, Price FROM MapItems ORDER BY Id").ExecuteList<Item>();
                 Assert.Equal(new[] { 1, 2, 3 }, items.Select(item => item.Id));
                 Assert.Equal(3.75m, items[2].Price);
@@ -93,6 +95,9 @@ namespace Dravora.Data.Tests
                 Assert.Null(db.SetCommand("SELECT Id, Name, Price FROM MapItems WHERE Id > 5").ExecuteObject<Item>());
                 Assert.Null(db.SetCommand("SELECT Id, Name, Price FROM MapItems WHERE Id > 5").ExecuteList<Item>());
             }
+
+            // Disposing the manager closes the connection that the readers left open.
+            Assert.Equal(ConnectionState.Closed, states.Last());
         }
 
         [Fact]
@@ -109,6 +114,10 @@ namespace Dravora.Data.Tests
                 Assert.Equal(new object[] { 10, "v5" }, db.OutputValues);
                 Assert.Equal(42, counter.Value);
                 Assert.Equal(105, db.ReturnValue);
+
+                // The same command runs again with the same parameters.
+                db.ExecuteNonQuery();
+                Assert.Equal(43, counter.Value);
             }
         }
 
@@ -160,8 +169,11 @@ namespace Dravora.Data.Tests
                 var called = new ManualResetEventSlim();
                 using (var db = new DbManager())
                 {
+                    var states = new List<ConnectionState>();
+                    db.ConnectionStateChange += (sender, e) => states.Add(e.CurrentState);
                     IAsyncResult ar = db.SetCommand(CommandType.Text, "DELETE FROM AsyncItems WHERE Id = @id", db.Parameter("@id", 2)).BeginExecuteNonQuery(result => called.Set());
                     Assert.Equal(1, DbManager.EndExecuteNonQuery(ar));
+                    Assert.Equal(ConnectionState.Closed, states.Last());
                     Assert.True(called.Wait(5000));
                     Assert.Equal(1, context.Posts);
                 }
