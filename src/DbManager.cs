@@ -178,7 +178,6 @@ namespace Dravora.Data
                 }
 
                 command.Connection.Close();
-                command.Dispose();
             }
         }
 
@@ -574,8 +573,7 @@ namespace Dravora.Data
         {
             if(_connection != null) return;
 
-            // The null check repeats the early return above, so here it is always true.
-            if (System.Transactions.Transaction.Current == null && null == _connection)
+            if (System.Transactions.Transaction.Current == null)
             {
                 _connection = new SqlConnection(_connectionString);
                 _connection.StateChange += OnConnectionStateChange;
@@ -708,11 +706,6 @@ namespace Dravora.Data
                             param.Precision = Convert.ToByte(dataReader.GetInt16("NUMERIC_PRECISION"));
                         }
 
-                        if (!dataReader.IsDBNull("CHARACTER_MAXIMUM_LENGTH"))
-                        {
-                            param.Size = dataReader.GetInt32("CHARACTER_MAXIMUM_LENGTH");
-                        }
-
                         if (!dataReader.IsDBNull("NUMERIC_SCALE"))
                         {
                             param.Scale = (byte)dataReader.GetInt16("NUMERIC_SCALE");
@@ -829,10 +822,6 @@ namespace Dravora.Data
                         _connection = null;
                     }
                 }
-
-                // Adding null changes nothing, so existing subscribers stay attached.
-                _connectionDisposed += null;
-                _connectionStateChanged += null;
             }
 
             _disposed = true;
