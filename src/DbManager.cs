@@ -172,7 +172,7 @@ namespace Dravora.Data
 
                 // Inside an ambient transaction the connection is shared by the thread and is
                 // closed when the transaction completes, so only the command is disposed.
-                if (System.Transactions.Transaction.Current != null)
+                if (Transaction.Current != null)
                 {
                     return;
                 }
@@ -227,7 +227,7 @@ namespace Dravora.Data
 
                 // As in Cancel, a connection shared by an ambient transaction is left for its
                 // completion to close.
-                if (System.Transactions.Transaction.Current == null)
+                if (Transaction.Current == null)
                 {
                     command.Connection.Close();
                 }
@@ -555,9 +555,9 @@ namespace Dravora.Data
             if (_connection.State == ConnectionState.Closed)
             {
                 command.Connection.Open();
-                if (System.Transactions.Transaction.Current != null)
+                if (Transaction.Current != null)
                 {
-                    command.Connection.EnlistTransaction(System.Transactions.Transaction.Current);
+                    command.Connection.EnlistTransaction(Transaction.Current);
                 }
             }
 
@@ -573,7 +573,7 @@ namespace Dravora.Data
         {
             if(_connection != null) return;
 
-            if (System.Transactions.Transaction.Current == null)
+            if (Transaction.Current == null)
             {
                 _connection = new SqlConnection(_connectionString);
                 _connection.StateChange += OnConnectionStateChange;
@@ -604,9 +604,9 @@ namespace Dravora.Data
 
                 // The completion handler is hooked up only when a connection is first created,
                 // once for each connection string on a thread.
-                if (System.Transactions.Transaction.Current != null)
+                if (Transaction.Current != null)
                 {
-                    System.Transactions.Transaction.Current.TransactionCompleted += OnTransactionCompleted;
+                    Transaction.Current.TransactionCompleted += OnTransactionCompleted;
                 }
             }
         }
@@ -815,7 +815,7 @@ namespace Dravora.Data
             {
                 if (_closeConnection && _connection != null && _connection.State == ConnectionState.Open)
                 {
-                    if (null == System.Transactions.Transaction.Current)
+                    if (null == Transaction.Current)
                     {
                         _connection.Close();
                         _connection.Dispose();
@@ -833,13 +833,11 @@ namespace Dravora.Data
 
         private void OnConnectionStateChange(object sender, StateChangeEventArgs e)
         {
-            EventHandler<StateChangeEventArgs> eh = _connectionStateChanged;
-            EventHelper.Raise(eh, this, e);
+            EventHelper.Raise(_connectionStateChanged, this, e);
         }
         private void OnConnectionDisposed(object sender, EventArgs e)
         {
-            EventHandler eh = _connectionDisposed;
-            EventHelper.Raise(eh, this, e);
+            EventHelper.Raise(_connectionDisposed, this, e);
         } 
     }
 }
