@@ -14,9 +14,7 @@ namespace Dravora.Data
 
 		internal static bool AreParametersCached(string commandText, string connectionString)
 		{
-			string key = connectionString + ":" + commandText;
-			
-		    return _cache.ContainsKey(key);
+			return _cache.ContainsKey(connectionString + ":" + commandText);
 		}
 
 		internal static void CacheParameters(SqlCommand command, string connectionString)
@@ -25,8 +23,7 @@ namespace Dravora.Data
 			command.Parameters.CopyTo(toStore, 0);
 			// Stored as clones, so later changes to the command's parameters, such as values, do
 			// not reach the cache.
-			SqlParameter[] cleanedToCache = CloneParameters(toStore);
-			_cache[connectionString + ":" + command.CommandText] = cleanedToCache;
+			_cache[connectionString + ":" + command.CommandText] = CloneParameters(toStore);
 		}
 
 		internal static void AssignCachedParameters(SqlCommand command, string connectionString)
