@@ -68,8 +68,8 @@ namespace Dravora.Data {
         }
 
         private static string DecryptConnectionString(string connectionString) {
-            var cryptient = new SymmetricCryptography<RC2CryptoServiceProvider>(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
-            return cryptient.Decrypt(connectionString);
+            var cryptography = new SymmetricCryptography<RC2CryptoServiceProvider>(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }, new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
+            return cryptography.Decrypt(connectionString);
         }
         #endregion
     }
