@@ -49,7 +49,7 @@ namespace Dravora.Data
         {
             // The typed getter runs only when the column is not DBNull, so a null column gives
             // null instead of a getter call.
-            return GetNullable<DateTime>(record, index, ordinal => record.GetDateTime(index));
+            return GetNullable<DateTime>(record, index, ordinal => record.GetDateTime(ordinal));
         }
 
 
@@ -71,7 +71,7 @@ namespace Dravora.Data
 
         public static decimal? GetNullableDecimal(this IDataRecord record, int index)
         {
-            return GetNullable<decimal>(record, index, ordinal => record.GetDecimal(index));
+            return GetNullable<decimal>(record, index, ordinal => record.GetDecimal(ordinal));
         }
 
 
@@ -95,7 +95,7 @@ namespace Dravora.Data
 
         public static int? GetNullableInt32(this IDataRecord record, int index)
         {
-            return GetNullable<int>(record, index, ordinal => record.GetInt32(index));
+            return GetNullable<int>(record, index, ordinal => record.GetInt32(ordinal));
         }
 
 
