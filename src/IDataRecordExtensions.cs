@@ -1,8 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
-using System.Text;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Dravora.Data
 {
