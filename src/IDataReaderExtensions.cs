@@ -8,15 +8,15 @@ namespace Dravora.Data
     /// </summary>
     public static class IDataReaderExtensions
     {
-        public static bool GetBoolean(this IDataReader dataRecord, string columnName)
+        public static bool GetBoolean(this IDataReader dataReader, string columnName)
         {
-            return dataRecord.GetBoolean(dataRecord.GetOrdinal(columnName));
+            return dataReader.GetBoolean(dataReader.GetOrdinal(columnName));
         }
 
 
-        public static string GetString(this IDataReader dataRecord, string columnName)
+        public static string GetString(this IDataReader dataReader, string columnName)
         {
-            return dataRecord.GetString(dataRecord.GetOrdinal(columnName));
+            return dataReader.GetString(dataReader.GetOrdinal(columnName));
         }
 
 
